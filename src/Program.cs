@@ -95,6 +95,10 @@ namespace Install_TrueColor
                     }
                 }
             }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.ComponentModel.Win32Exception)
+            {
+                MessageBox.Show(ex.Message, "Setup failed");
+            }
             catch
             {
                 MessageBox.Show("This system is not supported.");

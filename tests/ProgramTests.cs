@@ -115,6 +115,22 @@ namespace Install_TrueColor.Tests
         }
 
         [Fact]
+        public void InstallErrorIsShownInsteadOfTheUnsupportedNotice()
+        {
+            WriteExport();
+            Process.Start("chmod", "-x " + Path.Combine(folder, "Export/Setup_MSI.exe")).WaitForExit();
+            Process program = Start(Monitor, "silent");
+            try
+            {
+                Press("Setup.failed", "Return");
+            }
+            finally
+            {
+                Finish(program);
+            }
+        }
+
+        [Fact]
         public void NoExportFolderEndsQuietly()
         {
             Finish(Start(Monitor, "silent"));
