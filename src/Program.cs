@@ -21,7 +21,7 @@ namespace Install_TrueColor
                 {
                     // An empty result means no monitor was found, and the code then shows the
                     // unsupported notice instead of installing.
-                    string s_PathName = GetPnpDevices();
+                    string s_PathName = GetMonitorModel();
                     if(!string.IsNullOrEmpty(s_PathName) && Directory.Exists(s_SupportPath+"\\"+s_PathName))
                     {
                         //Execute MSI Setup
@@ -105,9 +105,9 @@ namespace Install_TrueColor
             }
         }
 
-        static String GetPnpDevices()
+        static String GetMonitorModel()
         {
-            string regKeyString = "";
+            string model = "";
             using (ManagementObjectSearcher searcher = new
             ManagementObjectSearcher("root\\CIMV2",
             "Select * From Win32_PnPSignedDriver WHERE DeviceClass = 'MONITOR'"))
@@ -117,11 +117,11 @@ namespace Install_TrueColor
                     // Only the first monitor WMI returns is used, so with several displays the
                     // chosen model depends on enumeration order. The "MONITOR\" prefix is stripped
                     // so the rest matches a folder name under Export.
-                    regKeyString = entity.GetPropertyValue("HardWareID").ToString().Replace("MONITOR\\", "");                 
+                    model = entity.GetPropertyValue("HardWareID").ToString().Replace("MONITOR\\", "");
                     break;
                 }
             }
-            return regKeyString;
+            return model;
         }
 
         static String ExecuteShellCommand(string _FileToExecute, string _CommandLine)
