@@ -80,12 +80,12 @@ namespace Install_TrueColor
                             File.Copy(file, destinationPath, true);
                         }
                         //Restart
-                        if ((args.Length <= 0))
+                        if (args.Length <= 0)
                         {
                             if (MessageBox.Show("You must restart your system for configuration." + Environment.NewLine + "Click Yes to restart now or No if you plan to manually restart later.", "",
                                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                             {
-                                System.Diagnostics.Process.Start("ShutDown", "-r -t 0");
+                                Process.Start("ShutDown", "-r -t 0");
                             }
                         }
                     }
@@ -124,12 +124,11 @@ namespace Install_TrueColor
             return model;
         }
 
-        static String ExecuteShellCommand(string _FileToExecute, string _CommandLine)
+        static String ExecuteShellCommand(string fileToExecute, string commandLine)
         {
-            string FileToExecute = _FileToExecute;
             ProcessStartInfo processStartInfo;
             Process process;
-            processStartInfo = new ProcessStartInfo(FileToExecute, _CommandLine);
+            processStartInfo = new ProcessStartInfo(fileToExecute, commandLine);
             processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             process = Process.Start(processStartInfo);
             process.WaitForExit();
